@@ -1,0 +1,46 @@
+using ICSharpCode.SharpZipLib.Zip;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace WELBETOR.Activation.Utils {
+    class ZipUtils {
+        /// <summary>
+        /// Returns null when the entry is missing or is a directory, and an empty array for a
+        /// zero-size entry.
+        /// </summary>
+        public static byte[] GetBytes(ICSharpCode.SharpZipLib.Zip.ZipFile zipFile, string entryName) {
+            // Matches by name while ignoring directories inside the archive.
+            int entryIndex = zipFile.FindEntry(entryName, withPath: false);
+            if (entryIndex >= 0) {
+                ZipEntry zipEntry = zipFile.GetEntryByIndex(entryIndex);
+                if (zipEntry.IsFile) {
+                    using (var inStream = zipFile.GetInputStream(zipEntry)) {
+                        // A negative size means the size is unknown, so that case copies the whole
+                        // stream instead.
+                        int size = (int)zipEntry.Size;
+                        if (size > 0) {
+                            // we know exact memory need
+                            byte[] data = new byte[size];
+                            // A single Read may return fewer bytes than asked, and the array is
+                            // trimmed to whatever was read.
+                            int bytesRead = inStream.Read(data, 0, size);
+                            Array.Resize(ref data, bytesRead);
+                            return data;
+                        } else if (size < 0) {
+                            using (var memory = new MemoryStream()) {
+                                inStream.CopyTo(memory);
+                                return memory.ToArray();
+                            }
+                        } else {
+                            return Array.Empty<byte>();
+                        }
+                    }
+                }
+            }
+
+            return null;
+        }
+    }
+}
