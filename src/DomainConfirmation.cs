@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using WELBETOR.Activation.Services.Services;
+using static WELBETOR.Activation.Services.Services;
 
 namespace WELBETOR.Activation
 {

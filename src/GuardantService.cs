@@ -1537,7 +1537,7 @@ namespace WELBETOR.Activation {
                 // A file that is found but empty returns the status OK with no fingerprint, so
                 // callers must also check the string.
                 if (fingerprintStatus != Status.GRD_STATUS_OK || string.IsNullOrEmpty(fingerprintJsonString)) {
-                    return fingerprintStatus;
+                    return fingerprintStatus != Status.GRD_STATUS_OK ? fingerprintStatus : Status.GRD_STATUS_INVALID_PARAMETER_VALUE;
                 }
 
                 // Step 2: Extract the actual fingerprint Base64 from the JSON

@@ -114,7 +114,7 @@ namespace WELBETOR.Activation
             var parts = name.Split('_');
             if (parts.Length >= 5 &&
                 DateTime.TryParseExact(parts[3] + parts[4], "yyyyMMddHHmmss",
-                    CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var dt))
+                    CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var dt))
             {
                 return dt;
             }
@@ -168,7 +168,7 @@ namespace WELBETOR.Activation
             {
                 var bytes = File.ReadAllBytes(latest.FilePath);
                 var result = GuardantService.RestoreExtractedLicense(bytes, serverUrl);
-                if (result == Status.SUCCESSFUL)
+                if (result == Status.GRD_STATUS_OK)
                 {
                     // The backup is deleted only after a successful restore. On failure or
                     // exception it stays and will be offered again.

@@ -347,7 +347,7 @@ namespace WELBETOR.Activation
                             return;
                         }
                         var status = task.Result;
-                        if (status == Status.GS_OK)
+                        if (status == Status.GRD_STATUS_OK)
                         {
                             key.UpdateAvailability = KeyInfo.LicenseUpdateAvailability.Available;
                             AppLog.Info(string.Format("[Activation] CheckUpdateIsAvailable: keyId={0} -> UPDATE AVAILABLE (status={1})", key.StringId, status));
@@ -429,7 +429,7 @@ namespace WELBETOR.Activation
                         return;
                     }
                     var status = task.Result;
-                    if (status == Status.GS_OK)
+                    if (status == Status.GRD_STATUS_OK)
                     {
                         key.UpdateAvailability = KeyInfo.LicenseUpdateAvailability.None;
                         AppLog.Info(string.Format("[Activation] UpdateLicense: keyId={0}, IsHardware={1} -> OK (status={2})", key.StringId, key.IsHardware, status));
@@ -487,7 +487,7 @@ namespace WELBETOR.Activation
                         return;
                     }
                     var status = task.Result;
-                    if (status == Status.GS_OK)
+                    if (status == Status.GRD_STATUS_OK)
                     {
                         AppLog.Info(string.Format("[Activation] RemoveLicense: keyId={0}, IsHardware={1} -> OK (status={2})", key.StringId, key.IsHardware, status));
                         Services.Services.Notifications.ShowInformation(Properties.Resources.DeactivateLicenseSuccess);
@@ -572,7 +572,7 @@ namespace WELBETOR.Activation
                         string extractErrorMessage = ErrorMessageMapper.ForRehostStatus(status, extractedKeyId);
                         AppLog.Info(string.Format("MainWindow.OnUploadToCloudRequested: ExtractForRehost({0}) -> {1}, donorLicense={2} bytes, message={3}",
                             extractedKeyId, status, donorLicense == null ? 0 : donorLicense.Length, extractErrorMessage));
-                        if (status != Status.GS_OK)
+                        if (status != Status.GRD_STATUS_OK)
                             throw new UploadUserErrorException(extractErrorMessage);
 
                         // The backup is written after extraction succeeds and before the network
@@ -599,7 +599,7 @@ namespace WELBETOR.Activation
                     catch (Exception uploadEx)
                     {
                         // The upload failed after the license was already detached from this
-                        // machine, so put it back before reporting. A restore that returns GS_OK
+                        // machine, so put it back before reporting. A restore that returns GRD_STATUS_OK
                         // still surfaces as an error so the user learns the upload did not happen;
                         // any other outcome names the backup file so the license can be recovered
                         // by hand.
@@ -608,8 +608,13 @@ namespace WELBETOR.Activation
                             try
                             {
                                 var restoreStatus = GuardantService.RestoreExtractedLicense(donorLicense, serverUrl);
-                                if (restoreStatus == Status.GS_OK)
+                                if (restoreStatus == Status.GRD_STATUS_OK)
+                                {
+                                    // The license is back, so its backup would only offer a needless restore.
+                                    if (File.Exists(backupFilePath))
+                                        File.Delete(backupFilePath);
                                     throw new UploadUserErrorException(Properties.Resources.ErrorUploadLicenseRestored);
+                                }
                                 throw new UploadUserErrorException(string.Format(Properties.Resources.ErrorUploadLicenseCritical, backupFilePath, restoreStatus.ToString()));
                             }
                             catch (UploadUserErrorException)
@@ -794,7 +799,7 @@ namespace WELBETOR.Activation
                 }
 
                 var status = GuardantService.ApplyRehostFromBytes(checkout.Value.LicenseData, serverUrl);
-                if (status != Status.GS_OK)
+                if (status != Status.GRD_STATUS_OK)
                 {
                     // If applying the license bytes locally fails, the lease is released so the
                     // license stays available in the pool to other machines.
@@ -907,7 +912,7 @@ namespace WELBETOR.Activation
                     }
 
                     var result = task.Result;
-                    if (result.Status == Status.GS_OK)
+                    if (result.Status == Status.GRD_STATUS_OK)
                     {
                         if (this.ActivationOnlyMode)
                         {
@@ -1075,9 +1080,8 @@ namespace WELBETOR.Activation
                 }
             }
 
-            // Unlike the other Busy transitions, this one pushes nothing onto _prevModeStack, yet
-            // the final continuation pops it. The restored mode therefore comes from whatever the
-            // stack already held.
+            MainWindowModeToVisibilityConverter.AddHiddenVisibilityMode(Mode);
+            _prevModeStack.Add(Mode);
             Mode = MainWindowMode.Busy;
             var scheduler = TaskScheduler.FromCurrentSynchronizationContext();
             string defaultFileName = Environment.MachineName.ToLower();
@@ -1286,7 +1290,7 @@ namespace WELBETOR.Activation
                 var activationStatus = GuardantService.ApplyV2C(fileName);
                 // A null result means success; otherwise the result is the status name formatted
                 // for the error message.
-                return activationStatus == Status.GS_OK ? null : string.Format("{0}.{1}", nameof(Status), activationStatus);
+                return activationStatus == Status.GRD_STATUS_OK ? null : string.Format("{0}.{1}", nameof(Status), activationStatus);
             }).ContinueWith(task =>
             {
                 if (task.Status == TaskStatus.RanToCompletion)

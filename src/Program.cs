@@ -202,14 +202,14 @@ namespace WELBETOR.Activation
                 if (MessageBoxResult.OK == messageBoxResult)
                 {
                     Status result2 = GuardantService.ApplyV2C(fileName);
-                    if (result2 == Status.Success)
+                    if (result2 == Status.GRD_STATUS_OK)
                     {
                         MessageBox.Show(Resources.V2cOk, Resources.Licencing, MessageBoxButton.OK, MessageBoxImage.Asterisk);
                         result = 0;
                     }
                     else
                     {
-                        // The status is shown as "Status.<value>", for example "Status.Success".
+                        // The status is shown as "Status.<value>", for example "Status.GRD_STATUS_INTERNAL_ERROR".
                         MessageBox.Show(string.Format(Resources.V2cError, string.Format("{0}.{1}", "Status", result2)), Resources.Licencing, MessageBoxButton.OK, MessageBoxImage.Hand);
                         result = -1;
                     }

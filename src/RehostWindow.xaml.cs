@@ -502,7 +502,7 @@ namespace WELBETOR.Activation
 					}
 
 					var status = task.Result;
-					if (status == Status.GRD_SUCCESS)
+					if (status == Status.GRD_STATUS_OK)
 					{
 						Services.Services.Notifications.ShowInformation(Properties.Resources.DeactivateLicenseSuccess);
 						LoadUnifiedLicenses();
@@ -723,7 +723,7 @@ namespace WELBETOR.Activation
 
 				// Step 2: apply the rehost
 				var status = GuardantService.ApplyRehostFromBytes(licenseData, serverUrl);
-				if (status != Status.GRD_SUCCESS)
+				if (status != Status.GRD_STATUS_OK)
 				{
 					AppLog.Info($"Apply failed ({status}), releasing checkout...");
 					// The release is best effort. If it fails, the server-side lease still holds
@@ -843,7 +843,7 @@ namespace WELBETOR.Activation
 						: GetApiErrorMessage(checkout, Properties.Resources.ErrorRetrieveLicenseData);
 
 				var guardantStatus = GuardantService.ApplyRehostFromBytes(checkout.Value.LicenseData, serverUrl);
-				if (guardantStatus != Status.GRD_SUCCESS)
+				if (guardantStatus != Status.GRD_STATUS_OK)
 				{
 					await LicenseCloudService.ReleaseCheckout(license.PartitionKey, license.RowKey, checkout.Value.LeaseToken);
 					return GetUserFriendlyRehostErrorMessage(guardantStatus);
@@ -899,7 +899,7 @@ namespace WELBETOR.Activation
 				var data = System.IO.File.ReadAllBytes(fileName);
 				AppLog.Info($"OnApplyFromFile: Read {data.Length} bytes from {fileName}");
 				var status = GuardantService.ApplyRehostFromBytes(data, serverUrl);
-				if (status != Status.GRD_SUCCESS)
+				if (status != Status.GRD_STATUS_OK)
 					throw new InvalidOperationException(GetUserFriendlyRehostErrorMessage(status));
 				return true;
 			}).ContinueWith(task =>
@@ -959,7 +959,7 @@ namespace WELBETOR.Activation
 					return;
 				}
 				var status = task.Result;
-				if (status == Status.GRD_SUCCESS)
+				if (status == Status.GRD_STATUS_OK)
 				{
 					AppLog.Info("OnRemoteInstall: installed " + filePath + " on " + targetHost);
 					Activation.Services.Services.Notifications.ShowInformation(
@@ -1037,6 +1037,28 @@ namespace WELBETOR.Activation
 			}, System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
 		}
 
+		/// <summary>
+		/// Offline transfer step 1, on the target machine: saves this machine's fingerprint as the
+		/// recipient file that step 2 (OnExtractToFile) reads on the source machine.
+		/// </summary>
+		private void OnSaveRecipientFile(object sender, RoutedEventArgs e)
+		{
+			var dialog = new SaveFileDialog
+			{
+				DefaultExt = "r2h.zip",
+				Filter = Properties.Resources.RecipientFileFilter,
+				Title = Properties.Resources.RecipientFileTitle
+			};
+			if (dialog.ShowDialog(this) != true)
+				return;
+
+			var status = GuardantService.SaveRehostRecipientFile(dialog.FileName);
+			if (status == Status.GRD_STATUS_OK)
+				Activation.Services.Services.Notifications.ShowInformation(Properties.Resources.FingerprintSavedOk);
+			else
+				Activation.Services.Services.Notifications.ShowError(GetUserFriendlyRehostErrorMessage(status));
+		}
+
 		private async void OnExtractToFile(object sender, RoutedEventArgs e)
 		{
 			// Get selected license
@@ -1104,7 +1126,7 @@ namespace WELBETOR.Activation
 						// Extraction removes the license from this machine; from here on any
 						// exception routes to the restore branch, because donorLicense is now set.
 						var extractStatus = GuardantService.ExtractForRehost(extractedKeyId, out donorLicense, serverUrl);
-						if (extractStatus != Status.GRD_SUCCESS)
+						if (extractStatus != Status.GRD_STATUS_OK)
 						{
 							string errorMsg = GetUserFriendlyRehostErrorMessage(extractStatus, extractedKeyId);
 							throw new Services.UploadUserErrorException($"{Properties.Resources.RehostError}: {errorMsg}");
@@ -1126,7 +1148,7 @@ namespace WELBETOR.Activation
 							outputFilePath,
 							serverUrl);
 
-						if (rehostStatus != Status.GRD_SUCCESS)
+						if (rehostStatus != Status.GRD_STATUS_OK)
 						{
 							throw new Exception($"Direct HTTP rehost failed: {nameof(Status)}.{rehostStatus}");
 						}
@@ -1155,7 +1177,7 @@ namespace WELBETOR.Activation
 							AppLog.Info($"Using server URL for restoration: {restoreServerUrl}");
 
 							var restoreStatus = GuardantService.RestoreExtractedLicense(donorLicense, restoreServerUrl);
-							if (restoreStatus == Status.GRD_SUCCESS)
+							if (restoreStatus == Status.GRD_STATUS_OK)
 							{
 								AppLog.Info($"License {extractedKeyId} restored to donor machine.");
 
@@ -1196,7 +1218,10 @@ namespace WELBETOR.Activation
 			}
 			catch (Exception ex)
 			{
-				var userFriendlyMsg = ExtractUserFriendlyErrorMessage(ex, Properties.Resources.RehostErrorGeneric);
+				// Preserve the already-localized message verbatim for known user errors.
+				var userFriendlyMsg = ex is Services.UploadUserErrorException userEx
+					? userEx.Message
+					: ExtractUserFriendlyErrorMessage(ex, Properties.Resources.RehostErrorGeneric);
 				Activation.Services.Services.Notifications.ShowError(userFriendlyMsg, true);
 			}
 			finally
@@ -1318,7 +1343,7 @@ namespace WELBETOR.Activation
 					// Step 1: Extract license from Guardant (this DELETES it from local dongle)
 					AppLog.Info($"Extracting license {extractedKeyId}...");
 					var status = GuardantService.ExtractForRehost(extractedKeyId, out donorLicense, serverUrl);
-					if (status != Status.GRD_SUCCESS)
+					if (status != Status.GRD_STATUS_OK)
 					{
 						string errorMsg = Activation.Services.ErrorMessageMapper.ForRehostStatus(status, extractedKeyId);
 						throw new Services.UploadUserErrorException(errorMsg);
@@ -1377,7 +1402,7 @@ namespace WELBETOR.Activation
 							}
 							
 							var restoreStatus = GuardantService.RestoreExtractedLicense(donorLicense, restoreServerUrl);
-							if (restoreStatus == Status.GRD_SUCCESS)
+							if (restoreStatus == Status.GRD_STATUS_OK)
 							{
 								AppLog.Info($"License restored successfully!");
 
@@ -1641,7 +1666,7 @@ namespace WELBETOR.Activation
 		{
 			// INVALID_PARAMETER together with an empty URL is reported as a missing configuration,
 			// not as bad parameters.
-			if (status == Status.INVALID_PARAMETER)
+			if (status == Status.GRD_STATUS_INVALID_PARAMETER_VALUE)
 			{
 				// Check if ServerUrl is missing or empty
 				if (string.IsNullOrWhiteSpace(serverUrl))

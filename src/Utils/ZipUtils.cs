@@ -12,9 +12,9 @@ namespace WELBETOR.Activation.Utils {
         /// </summary>
         public static byte[] GetBytes(ICSharpCode.SharpZipLib.Zip.ZipFile zipFile, string entryName) {
             // Matches by name while ignoring directories inside the archive.
-            int entryIndex = zipFile.FindEntry(entryName, withPath: false);
+            int entryIndex = zipFile.FindEntry(entryName, ignoreCase: false);
             if (entryIndex >= 0) {
-                ZipEntry zipEntry = zipFile.GetEntryByIndex(entryIndex);
+                ZipEntry zipEntry = zipFile[entryIndex];
                 if (zipEntry.IsFile) {
                     using (var inStream = zipFile.GetInputStream(zipEntry)) {
                         // A negative size means the size is unknown, so that case copies the whole

@@ -79,7 +79,7 @@ internal static class WindowUtils
         	ShowErrorMsg(window, message, v2cFilePath);
 	}
 
-    private static string GetSummaryInfo(string? v2cFilePath = null)
+    internal static string GetSummaryInfo(string? v2cFilePath = null)
     {
         var sb = new StringBuilder();
 
