@@ -30,6 +30,8 @@ namespace WELBETOR.Activation
             }
             catch (Exception ex)
             {
+                // The summary is lost with its library lookup, so the program version is kept here.
+                sb.Append("Licensing Program Version: ").AppendLine(ContactInfo.GetAssemblyVersion());
                 sb.AppendLine("Guardant Library Version: (error: " + ex.Message + ")");
             }
 
