@@ -52,7 +52,7 @@ namespace WELBETOR.Activation
                     var zipper = new FastZip();
                     zipper.CreateZip(dlg.FileName, staging, recurse: true, fileFilter: null);
                     AppLog.Info("DiagnosticsExporter: diagnostics exported to " + dlg.FileName);
-                    MessageBox.Show(owner,
+                    Services.DefaultNotificationService.ShowMessageBox(owner,
                         string.Format(Loc.DiagnosticsSaved, dlg.FileName),
                         Loc.ExportDiagnosticsTitle,
                         MessageBoxButton.OK,
@@ -70,7 +70,7 @@ namespace WELBETOR.Activation
                 // A failure in any staging step or in zipping ends up here and is reported with
                 // the exception message.
                 AppLog.Error("DiagnosticsExporter: export failed", ex);
-                MessageBox.Show(owner,
+                Services.DefaultNotificationService.ShowMessageBox(owner,
                     string.Format(Loc.DiagnosticsExportFailed, ex.Message),
                     Properties.Resources.ErrorTitle,
                     MessageBoxButton.OK,

@@ -33,7 +33,7 @@ namespace WELBETOR.Activation
             var confirmed = LoadConfirmed();
             // Matching ignores case, and stored lines are trimmed, so "Pool" and "pool " count as
             // the same entry.
-            if (confirmed.Contains(partitionKey)) return true;
+            if (confirmed.Contains(partitionKey.Trim())) return true;
 
             var answer = Notifications.ShowQuestion(
                 string.Format(Loc.DomainConfirmMessage, partitionKey),

@@ -580,7 +580,7 @@ namespace WELBETOR.Activation {
                                 throw new InvalidOperationException($"isBroken = {lic.isBroken}");
                             }
                             var fields = lic.flagsAsFields;
-                            if(fields.timerError) {
+                            if(fields != null && fields.timerError) {
                                 throw new InvalidOperationException($"timerError = {lic.flagsAsFields.timerError}");
                             }
                             if(lic.dongleInfo == null) {
@@ -598,7 +598,7 @@ namespace WELBETOR.Activation {
                             }
                             // A key that supports the VTC must also have it enabled and running. A
                             // key that does not support it skips this test altogether.
-                            if(fields.isVtcSupported) {
+                            if(fields != null && fields.isVtcSupported) {
                                 if(!fields.isVtcEnabled || (firmwareState & GrdFirmwareState.GRD_FIRMWARE_STATE_VTC_RUNNING) == 0) {
                                     throw new InvalidOperationException(
                                         $"isVtcEnabled = {fields.isVtcEnabled}, " +
@@ -1522,7 +1522,7 @@ namespace WELBETOR.Activation {
         }
 
         /// <summary>
-        /// Creates the recipient license by a direct HTTP POST to http://{host}:{port}/rehost
+        /// Creates the recipient license by a direct HTTP POST to {host}:{port}/rehost (https on port 443)
         /// instead of going through the Guardant DLL. Experimental.
         /// </summary>
         /// <param name="donorLicense">The donor license (output from ExtractForRehost)</param>
@@ -1568,8 +1568,8 @@ namespace WELBETOR.Activation {
                 // Parse server URL to determine host and port
                 ParseServerUrl(serverUrl, out string host, out int port);
                 
-                // Construct the /rehost endpoint URL
-                string url = $"http://{host}:{port}/rehost";
+                // Construct the /rehost endpoint URL; port 443 is the TLS port, so it takes https
+                string url = $"{(port == 443 ? "https" : "http")}://{host}:{port}/rehost";
                 
                 AppLog.Info($"========================================");
                 AppLog.Info($"DIRECT HTTP POST TO /rehost (EXPERIMENTAL)");
@@ -1652,7 +1652,7 @@ namespace WELBETOR.Activation {
             
             var status = ExtractRecipientFingerprint(recipientFingerprintFileName, out string fingerprintJsonString);
             if (status != Status.GRD_STATUS_OK || string.IsNullOrEmpty(fingerprintJsonString)) {
-                return status;
+                return status != Status.GRD_STATUS_OK ? status : Status.GRD_STATUS_INVALID_PARAMETER_VALUE;
             }
 
             AppLog.Info($"Recipient fingerprint JSON extracted: {fingerprintJsonString.Substring(0, Math.Min(100, fingerprintJsonString.Length))}...");
@@ -1813,7 +1813,7 @@ namespace WELBETOR.Activation {
             
             var status = ExtractRecipientFingerprint(recipientFingerprintFileName, out string fingerprintJsonString);
             if (status != Status.GRD_STATUS_OK || string.IsNullOrEmpty(fingerprintJsonString)) {
-                return status;
+                return status != Status.GRD_STATUS_OK ? status : Status.GRD_STATUS_INVALID_PARAMETER_VALUE;
             }
 
             // Parse server URL to get host and port

@@ -114,6 +114,7 @@ namespace WELBETOR.Activation
                 OnPropertyChanged(nameof(SecondaryInfo));
                 OnPropertyChanged(nameof(TypeLabel));
                 OnPropertyChanged(nameof(ChipLabel));
+                OnPropertyChanged(nameof(DisplayName));
             }
         }
 
@@ -127,6 +128,7 @@ namespace WELBETOR.Activation
                 OnPropertyChanged(nameof(IsObsolete));
                 OnPropertyChanged(nameof(DisplayText));
                 OnPropertyChanged(nameof(SecondaryInfo));
+                OnPropertyChanged(nameof(DisplayName));
             }
         }
 
@@ -143,6 +145,7 @@ namespace WELBETOR.Activation
                 // HasVendorCodeLabel is simply IsGuardant, so it must be notified here.
                 OnPropertyChanged(nameof(HasVendorCodeLabel));
                 OnPropertyChanged(nameof(IdentityLine));
+                OnPropertyChanged(nameof(DisplayName));
             }
         }
 

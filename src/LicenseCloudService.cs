@@ -112,6 +112,8 @@ namespace WELBETOR.Activation
                 {
                     LogAction($"{operationName}: retry {attempt} (correlation {correlationId})");
                     await Task.Delay(backoffMs[attempt - 1]);
+                    // The earlier transient response is never returned, so it is released here.
+                    lastResponse?.Dispose();
                 }
 
                 try

@@ -337,7 +337,7 @@ namespace WELBETOR.Activation
                 AppLog.Info(string.Format("[Activation] CheckUpdateIsAvailable: keyId={0}, licenseId={1}, IsHardware={2}", key.StringId, (uint)key.Id, key.IsHardware));
                 // The key object is captured by the closure, so a continuation that finishes after
                 // Keys has been replaced still writes to the old KeyInfo instance.
-                Task.Factory.StartNew(() => GuardantService.CheckUpdateIsAvailable((uint)key.Id, serverUrl))
+                Task.Run(() => GuardantService.CheckUpdateIsAvailable((uint)key.Id, serverUrl))
                     .ContinueWith(task =>
                     {
                         if (task.Exception != null)

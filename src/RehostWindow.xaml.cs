@@ -86,6 +86,11 @@ namespace WELBETOR.Activation
 		/// </summary>
 		private bool _suppressEmailChanged;
 
+		/// <summary>
+		/// Counts cloud lookups, so an answer that arrives after a later lookup started is dropped.
+		/// </summary>
+		private int _cloudLookupCount;
+
 		#endregion
 
 		#region Constructors
@@ -609,6 +614,7 @@ namespace WELBETOR.Activation
 			
 			AppLog.Info("LoadCloudLicenses: Email is valid, extracted partitionKey: " + partitionKey);
 			AppLog.Info("LoadCloudLicenses: Loading licenses for PartitionKey: " + partitionKey + " (from email: " + email + ")");
+			int lookup = ++_cloudLookupCount;
 
 			Task.Run(async () =>
 			{
@@ -618,6 +624,8 @@ namespace WELBETOR.Activation
 				return result;
 			}).ContinueWith(task =>
 			{
+				if (lookup != _cloudLookupCount)
+					return;
 				if (task.Exception != null)
 				{
 					var ex = task.Exception.GetBaseException();

@@ -239,10 +239,16 @@ namespace WELBETOR.Activation.Tests
             }
             string output = Path.Combine(_dir, "out.g2r");
 
-            var status = await GuardantService.ExtractForRehostViaDirectHttp(Encoding.ASCII.GetBytes("ZG9ub3I="), recipient, output, "localhost");
+            byte[] donor = Encoding.ASCII.GetBytes("ZG9ub3I=");
+            string donorFile = Path.Combine(_dir, "donor.g2r");
+            File.WriteAllBytes(donorFile, donor);
+
+            var status = await GuardantService.ExtractForRehostViaDirectHttp(donor, recipient, output, "localhost");
 
             Assert.NotEqual(Status.GRD_STATUS_OK, status);
+            Assert.NotEqual(Status.GRD_STATUS_OK, GuardantService.ExtractForRehostToFileWithRecipient(donor, recipient, output, "localhost"));
             Assert.False(File.Exists(output));
+            Assert.NotEqual(Status.GRD_STATUS_OK, GuardantService.ApplyRehostWithRecipient(donorFile, recipient, "localhost"));
         }
 
         [Fact]

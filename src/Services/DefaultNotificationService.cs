@@ -60,7 +60,7 @@ namespace WELBETOR.Activation.Services {
                 var owner = GetActiveWindow();
                 // The title falls back from the argument to the owner, then the main window, then
                 // empty.
-                var result = MessageBox.Show(owner, message, title ?? owner?.Title ?? Application.Current?.MainWindow?.Title ?? string.Empty, MessageBoxButton.YesNo, MessageBoxImage.Question);
+                var result = ShowMessageBox(owner, message, title ?? owner?.Title ?? Application.Current?.MainWindow?.Title ?? string.Empty, MessageBoxButton.YesNo, MessageBoxImage.Question);
                 return result == MessageBoxResult.Yes;
             } finally {
                 lock (_sync) {
@@ -134,20 +134,20 @@ namespace WELBETOR.Activation.Services {
                     var baseMessage = AppendSummaryInfo(request.Message);
                     if (request.OfferDiagnostics) {
                         var fullMessage = baseMessage + "\n" + Loc.ExportDiagnosticsOffer;
-                        var answer = MessageBox.Show(owner, fullMessage, title, MessageBoxButton.YesNo, MessageBoxImage.Error);
+                        var answer = ShowMessageBox(owner, fullMessage, title, MessageBoxButton.YesNo, MessageBoxImage.Error);
                         // Export runs only on Yes, while the dialog slot is still held, so queued
                         // dialogs wait until it finishes.
                         if (answer == MessageBoxResult.Yes)
                             DiagnosticsExporter.ExportWithPrompt(owner);
                     } else {
-                        MessageBox.Show(owner, baseMessage, title, MessageBoxButton.OK, MessageBoxImage.Error);
+                        ShowMessageBox(owner, baseMessage, title, MessageBoxButton.OK, MessageBoxImage.Error);
                     }
                     break;
                 case DialogType.Warning:
-                    MessageBox.Show(owner, request.Message, title, MessageBoxButton.OK, MessageBoxImage.Warning);
+                    ShowMessageBox(owner, request.Message, title, MessageBoxButton.OK, MessageBoxImage.Warning);
                     break;
                 case DialogType.Information:
-                    MessageBox.Show(owner, request.Message, title, MessageBoxButton.OK, MessageBoxImage.Information);
+                    ShowMessageBox(owner, request.Message, title, MessageBoxButton.OK, MessageBoxImage.Information);
                     break;
                 default:
                     break;
@@ -173,6 +173,14 @@ namespace WELBETOR.Activation.Services {
             if (apiVersion != null)
                 result.Append("Guardant Library Version: ").AppendLine(apiVersion.ToString());
             return result.ToString();
+        }
+
+        /// <summary>
+        /// The owner overload of MessageBox.Show throws for a null owner, so without a window the
+        /// box is shown unowned.
+        /// </summary>
+        internal static MessageBoxResult ShowMessageBox(Window owner, string text, string caption, MessageBoxButton button, MessageBoxImage icon) {
+            return owner != null ? MessageBox.Show(owner, text, caption, button, icon) : MessageBox.Show(text, caption, button, icon);
         }
 
         private static Window GetActiveWindow() {

@@ -23,9 +23,11 @@ namespace WELBETOR.Activation.Utils {
                         if (size > 0) {
                             // we know exact memory need
                             byte[] data = new byte[size];
-                            // A single Read may return fewer bytes than asked, and the array is
-                            // trimmed to whatever was read.
-                            int bytesRead = inStream.Read(data, 0, size);
+                            // A single Read may return fewer bytes than asked, so reading goes on
+                            // until the entry is complete or the stream ends.
+                            int bytesRead = 0, count;
+                            while (bytesRead < size && (count = inStream.Read(data, bytesRead, size - bytesRead)) > 0)
+                                bytesRead += count;
                             Array.Resize(ref data, bytesRead);
                             return data;
                         } else if (size < 0) {
