@@ -337,8 +337,7 @@ namespace WELBETOR.Activation {
                     "{\"controlCenter\":{\"hostName\":["
                     + "\"" + escapedHost + "\""
                     + "],\"broadcastSearch\":false,\"connectionTimeout\":" + connectTimeoutSec + "}}";
-                int rc = GrdLicenseInstallRemotely(visibilityJson, response, (uint)response.Length);
-                return (Status)rc;
+                return (Status)GrdLicenseInstallRemotely(visibilityJson, response, (uint)response.Length);
             }
             catch (Exception ex)
             {
@@ -774,9 +773,9 @@ namespace WELBETOR.Activation {
             keyInfo = null;
             // A key counts as broken if the native layer marks it broken or if the flags say it is
             // inaccessible.
-            bool isBroken1 = l.isBroken != 0;
+            bool isMarkedBroken = l.isBroken != 0;
             bool isInaccessible = l.flagsAsFields != null && l.flagsAsFields.inaccessible;
-            bool isBroken = isBroken1 || isInaccessible;
+            bool isBroken = isMarkedBroken || isInaccessible;
 
             bool hasDongleInfo = l.dongleInfo != null;
             // A bare top-level licenseId is enough to identify the key, even without a licenseInfo
@@ -1012,26 +1011,26 @@ namespace WELBETOR.Activation {
 
                 // Find the license matching our keyId
                 foreach(var l in report.licenses) {
-                    uint? licenseKeyId = null;
-                    uint? licenseIdValue = null;
+                    uint? dongleId = null;
+                    uint? licenseId = null;
                     
                     // Check dongleId (for hardware keys)
                     if(l.dongleInfo != null) {
-                        licenseKeyId = ToUInt(l.dongleInfo.dongleId);
-                        AppLog.Info($"GetKeyInfo: Checking license - dongleId={licenseKeyId} (0x{licenseKeyId:X8})");
+                        dongleId = ToUInt(l.dongleInfo.dongleId);
+                        AppLog.Info($"GetKeyInfo: Checking license - dongleId={dongleId} (0x{dongleId:X8})");
                     }
                     
                     // Check licenseId (for software licenses)
                     if(l.licenseInfo != null) {
                         // The long licenseId is narrowed to int and then reinterpreted as uint, so
                         // only its low 32 bits take part in the comparison.
-                        licenseIdValue = ToUInt((int)l.licenseInfo.licenseId);
-                        AppLog.Info($"GetKeyInfo: Checking license - licenseId={licenseIdValue} (0x{licenseIdValue:X8})");
+                        licenseId = ToUInt((int)l.licenseInfo.licenseId);
+                        AppLog.Info($"GetKeyInfo: Checking license - licenseId={licenseId} (0x{licenseId:X8})");
                     }
                     
                     // Match if either dongleId or licenseId matches our keyId
-                    bool matches = (licenseKeyId.HasValue && licenseKeyId.Value == keyId) ||
-                                   (licenseIdValue.HasValue && licenseIdValue.Value == keyId);
+                    bool matches = (dongleId.HasValue && dongleId.Value == keyId) ||
+                                   (licenseId.HasValue && licenseId.Value == keyId);
                     
                     if(matches) {
                         AppLog.Info($"GetKeyInfo: Found matching license! Products count: {l.licenseInfo?.productsCount ?? 0}");
@@ -1088,14 +1087,12 @@ namespace WELBETOR.Activation {
         
         // Overloaded method without rawJson parameter for backward compatibility
         public static List<ProductInfo> GetKeyInfo(uint keyId, bool isHardware) {
-            string rawJson;
             // This overload always uses the current vendor code first and drops the raw response.
-            return GetKeyInfo(keyId, isHardware, out rawJson, isLegacy: false);
+            return GetKeyInfo(keyId, isHardware, out _, isLegacy: false);
         }
 
         public static List<ProductInfo> GetKeyInfo(uint keyId, bool isHardware, bool isLegacy) {
-            string rawJson;
-            return GetKeyInfo(keyId, isHardware, out rawJson, isLegacy);
+            return GetKeyInfo(keyId, isHardware, out _, isLegacy);
         }
 
         // int to uint conversion that doesn't overflow or throw exceptions
@@ -1266,8 +1263,7 @@ namespace WELBETOR.Activation {
             // The port is always 80 or 443 after parsing, so the UInt16 cast cannot truncate.
             var la = new LicenseActivator(host, (UInt16)port);
 
-            var status = la.LicenseExtractForRehost(licenseId, out donorLicense);
-            return status;
+            return la.LicenseExtractForRehost(licenseId, out donorLicense);
         }
 
         /// <summary>
@@ -1318,8 +1314,7 @@ namespace WELBETOR.Activation {
                 // log.
                 AppLog.Info($"  First 32 bytes: {BitConverter.ToString(licenseData, 0, Math.Min(32, licenseData.Length))}");
                 
-                int result = GrdLicenseInstall(licenseData, (uint)licenseData.Length);
-                Status status = (Status)result;
+                Status status = (Status)GrdLicenseInstall(licenseData, (uint)licenseData.Length);
                 
                 AppLog.Info($"GrdLicenseInstall native call result: {status}");
                 return status;
@@ -1469,9 +1464,7 @@ namespace WELBETOR.Activation {
             AppLog.Info($"RestoreExtractedLicense: License size: {extractedLicense.Length} bytes");
             AppLog.Info($"RestoreExtractedLicense: First 32 bytes (hex): {BitConverter.ToString(extractedLicense, 0, Math.Min(32, extractedLicense.Length))}");
 
-            var status = ApplyRehostFromBytes(extractedLicense, serverUrl);
-            
-            return status;
+            return ApplyRehostFromBytes(extractedLicense, serverUrl);
         }
 
         /// <summary>
@@ -1737,11 +1730,11 @@ namespace WELBETOR.Activation {
                 AppLog.Info($">>> Calling licenseActivator.SendRehostRequest NOW...");
                 // On success, the returned buffer is a JSON wrapper, not license bytes. Its "data"
                 // field is decoded below.
-                var status2 = licenseActivator.SendRehostRequest(donorLicense, fingerprintBase64, out recipientLicense);
-                AppLog.Info($"<<< SendRehostRequest returned: {status2}");
-                if(status2 != Status.GRD_STATUS_OK) {
-                    AppLog.Info($"!!! SendRehostRequest FAILED with status: {status2}");
-                    return status2;
+                var rehostStatus = licenseActivator.SendRehostRequest(donorLicense, fingerprintBase64, out recipientLicense);
+                AppLog.Info($"<<< SendRehostRequest returned: {rehostStatus}");
+                if(rehostStatus != Status.GRD_STATUS_OK) {
+                    AppLog.Info($"!!! SendRehostRequest FAILED with status: {rehostStatus}");
+                    return rehostStatus;
                 }
                 
                 if (recipientLicense == null || recipientLicense.Length == 0) {
@@ -1857,11 +1850,11 @@ namespace WELBETOR.Activation {
             
             try {
                 byte[] recipientLicense = null;
-                var status2 = licenseActivator.SendRehostRequest(donorLicense, fingerprintBase64, out recipientLicense);
-                AppLog.Info($"SendRehostRequest returned: {status2}");
-                if(status2 != Status.GRD_STATUS_OK) {
-                    AppLog.Info($"SendRehostRequest failed with status: {status2}");
-                    return status2;
+                var rehostStatus = licenseActivator.SendRehostRequest(donorLicense, fingerprintBase64, out recipientLicense);
+                AppLog.Info($"SendRehostRequest returned: {rehostStatus}");
+                if(rehostStatus != Status.GRD_STATUS_OK) {
+                    AppLog.Info($"SendRehostRequest failed with status: {rehostStatus}");
+                    return rehostStatus;
                 }
                 
                 if (recipientLicense == null || recipientLicense.Length == 0) {
@@ -1901,9 +1894,9 @@ namespace WELBETOR.Activation {
                 }
 
                 // Install the decoded license
-                status2 = GrdlicApi.InstallLicense(licenseBytes);
-                AppLog.Info($"InstallLicense returned: {status2}");
-                return status2;
+                rehostStatus = GrdlicApi.InstallLicense(licenseBytes);
+                AppLog.Info($"InstallLicense returned: {rehostStatus}");
+                return rehostStatus;
             } catch(Exception ex) {
                 AppLog.Info($"SendRehostRequest exception: {ex.GetType().Name}: {ex.Message}");
                 AppLog.Info($"Stack trace: {ex.StackTrace}");
