@@ -131,7 +131,6 @@ namespace WELBETOR.Activation
 			// inside LoadCloudLicenses.
 			if (!string.IsNullOrWhiteSpace(savedEmail))
 			{
-				// Only trigger cloud licenses load if email is valid (will be checked in LoadCloudLicenses)
 				AppLog.Info("Window loaded with email: " + savedEmail + ", loading cloud licenses...");
 				LoadCloudLicenses();
 			}
@@ -499,8 +498,8 @@ namespace WELBETOR.Activation
 						// UploadUserErrorException messages are already meant for users and are
 						// shown as they are; anything else is wrapped in the generic deactivate
 						// error.
-						string errorMessage = ex is Services.UploadUserErrorException uu
-							? uu.Message
+						string errorMessage = ex is Services.UploadUserErrorException userEx
+							? userEx.Message
 							: string.Format(Properties.Resources.DeactivateLicenseError, ex.Message);
 						Services.Services.Notifications.ShowError(errorMessage);
 						return;
@@ -597,7 +596,6 @@ namespace WELBETOR.Activation
 			// Falls back to the saved e-mail when the text box is empty.
 			if (string.IsNullOrWhiteSpace(email))
 			{
-				// Fallback to settings if TextField is empty
 				var contact = new ContactInfo();
 				contact.Load();
 				email = contact.Mail;
@@ -682,8 +680,7 @@ namespace WELBETOR.Activation
 			var partitionKey = ExtractPartitionKey(email);
 			if (string.IsNullOrWhiteSpace(partitionKey))
 			{
-				var emailField = this.FindName("emailTextBox") as System.Windows.Controls.TextBox;
-				emailField?.Focus();
+				emailTextBox?.Focus();
 				return;
 			}
 			var contact = new ContactInfo();
@@ -1084,7 +1081,7 @@ namespace WELBETOR.Activation
 
 			uint extractedKeyId = (uint)key.Id;
 
-			// Step 1: pick the recipient package
+			// Pick the recipient package
 			var recipientDialog = new OpenFileDialog
 			{
 				DefaultExt = "r2h.zip",
@@ -1101,7 +1098,7 @@ namespace WELBETOR.Activation
 			// gives license_42_20240301_140509.g2r.
 			string defaultFileName = $"license_{extractedKeyId}_{DateTime.UtcNow:yyyyMMdd_HHmmss}.g2r";
 
-			// Step 2: Get output file path
+			// Get output file path
 			var saveDialog = new SaveFileDialog
 			{
 				FileName = defaultFileName,
@@ -1129,7 +1126,7 @@ namespace WELBETOR.Activation
 
 					try
 					{
-						// Step 1: Extract donor license
+						// Extract donor license
 						AppLog.Info($"Extracting license {extractedKeyId} for offline rehost...");
 						// Extraction removes the license from this machine; from here on any
 						// exception routes to the restore branch, because donorLicense is now set.
@@ -1146,7 +1143,7 @@ namespace WELBETOR.Activation
 						backupPath = LicenseBackupManager.SaveBackup(extractedKeyId, donorLicense);
 						AppLog.Info($"Backup saved to: {backupPath}");
 
-						// Step 3: Use direct HTTP POST to the /rehost endpoint
+						// Use direct HTTP POST to the /rehost endpoint
 						AppLog.Info("Using DIRECT HTTP to /rehost endpoint (bypassing C DLL)...");
 						AppLog.Info($"Recipient fingerprint from: {recipientFileName}");
 
@@ -1280,8 +1277,7 @@ namespace WELBETOR.Activation
 			if (string.IsNullOrWhiteSpace(partitionKey))
 			{
 				Activation.Services.Services.Notifications.ShowWarning(Loc.UploadEmailRequiredMessage);
-				var emailField = this.FindName("emailTextBox") as System.Windows.Controls.TextBox;
-				emailField?.Focus();
+				emailTextBox?.Focus();
 				return;
 			}
 
