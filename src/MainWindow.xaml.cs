@@ -94,7 +94,7 @@ namespace WELBETOR.Activation
         /// Domains treated as personal mailboxes. An address at one of these becomes its own cloud
         /// pool instead of pooling the whole domain. Matching is case-insensitive.
         /// </summary>
-        private static readonly HashSet<string> PublicEmailDomainsUpload = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        private static readonly HashSet<string> PublicEmailDomains = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "gmail.com","googlemail.com","outlook.com","hotmail.com","live.com","msn.com",
             "yahoo.com","yahoo.co.uk","yahoo.fr","yahoo.de","aol.com",
@@ -291,11 +291,11 @@ namespace WELBETOR.Activation
         /// keys installed, the method is forced to Online, since key-based options have nothing to
         /// act on.
         /// </summary>
-        private void showForm()
+        private void ShowForm()
         {
-            ContactInfo dataFormReceiver = new ContactInfo();
-            dataFormReceiver.Load();
-            this.FormData = dataFormReceiver;
+            ContactInfo contactInfo = new ContactInfo();
+            contactInfo.Load();
+            this.FormData = contactInfo;
             List<KeyInfo> keys = new List<KeyInfo>();
             GuardantService.GetKeys(keys, false, false);
             this.Keys = keys.ToArray();
@@ -368,7 +368,7 @@ namespace WELBETOR.Activation
 
         private void OnShowForm(object sender, RoutedEventArgs e)
         {
-            showForm();
+            ShowForm();
         }
 
         private void OnOpenRehost(object sender, RoutedEventArgs e)
@@ -513,7 +513,7 @@ namespace WELBETOR.Activation
             var form = new ContactInfo();
             form.Load();
             var email = form.Mail?.Trim();
-            var partitionKey = ExtractPartitionKeyForUpload(email);
+            var partitionKey = ExtractPartitionKey(email);
             if (string.IsNullOrWhiteSpace(partitionKey))
             {
                 Services.Services.Notifications.ShowWarning(Loc.UploadCloudEmailRequired);
@@ -666,7 +666,7 @@ namespace WELBETOR.Activation
                 }, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
-        private static string ExtractPartitionKeyForUpload(string email)
+        private static string ExtractPartitionKey(string email)
         {
             if (string.IsNullOrWhiteSpace(email)) return null;
             email = email.Trim().ToLowerInvariant();
@@ -676,7 +676,7 @@ namespace WELBETOR.Activation
             if (at <= 0 || at >= email.Length - 1) return null;
             var domain = email.Substring(at + 1);
             if (string.IsNullOrWhiteSpace(domain) || !domain.Contains(".")) return null;
-            return PublicEmailDomainsUpload.Contains(domain) ? email : domain;
+            return PublicEmailDomains.Contains(domain) ? email : domain;
         }
 
         /// <summary>
@@ -686,7 +686,7 @@ namespace WELBETOR.Activation
         private void LoadCloudLicensesForForm()
         {
             var email = this.FormData?.Mail?.Trim();
-            var partitionKey = ExtractPartitionKeyForUpload(email);
+            var partitionKey = ExtractPartitionKey(email);
             if (string.IsNullOrWhiteSpace(partitionKey))
             {
                 CloudLicenses = new List<LicenseCloudEntity>();
@@ -721,7 +721,7 @@ namespace WELBETOR.Activation
         private void OnRehostEmailTextChanged(object sender, TextChangedEventArgs e)
         {
             var email = FormData?.Mail?.Trim();
-            var partitionKey = ExtractPartitionKeyForUpload(email);
+            var partitionKey = ExtractPartitionKey(email);
             if (string.IsNullOrWhiteSpace(partitionKey))
             {
                 CloudLicenses = new List<LicenseCloudEntity>();
@@ -764,7 +764,7 @@ namespace WELBETOR.Activation
             }
 
             var email = FormData?.Mail?.Trim();
-            var partitionKey = ExtractPartitionKeyForUpload(email);
+            var partitionKey = ExtractPartitionKey(email);
             if (string.IsNullOrWhiteSpace(partitionKey))
             {
                 Services.Services.Notifications.ShowWarning(Loc.UploadCloudEmailRequired);

@@ -201,8 +201,8 @@ namespace WELBETOR.Activation
                 MessageBoxResult messageBoxResult = MessageBox.Show(string.Format(Resources.ActivatePrompt, fileName), Resources.Licencing, MessageBoxButton.OKCancel, MessageBoxImage.Question, MessageBoxResult.Cancel);
                 if (MessageBoxResult.OK == messageBoxResult)
                 {
-                    Status result2 = GuardantService.ApplyV2C(fileName);
-                    if (result2 == Status.GRD_STATUS_OK)
+                    Status status = GuardantService.ApplyV2C(fileName);
+                    if (status == Status.GRD_STATUS_OK)
                     {
                         MessageBox.Show(Resources.V2cOk, Resources.Licencing, MessageBoxButton.OK, MessageBoxImage.Asterisk);
                         result = 0;
@@ -210,7 +210,7 @@ namespace WELBETOR.Activation
                     else
                     {
                         // The status is shown as "Status.<value>", for example "Status.GRD_STATUS_INTERNAL_ERROR".
-                        MessageBox.Show(string.Format(Resources.V2cError, string.Format("{0}.{1}", "Status", result2)), Resources.Licencing, MessageBoxButton.OK, MessageBoxImage.Hand);
+                        MessageBox.Show(string.Format(Resources.V2cError, string.Format("{0}.{1}", "Status", status)), Resources.Licencing, MessageBoxButton.OK, MessageBoxImage.Hand);
                         result = -1;
                     }
                 }
