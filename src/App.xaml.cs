@@ -17,7 +17,7 @@ public partial class App : Application
 
         // Unwraps nested aggregate exceptions from tasks, the same way the window helpers do, so
         // the message names the underlying error.
-        while (ex is AggregateException a)
+        while (ex is AggregateException)
             ex = ex.InnerException!;
 
         MessageBox.Show(MainWindow, ex.Message, MainWindow.Title, MessageBoxButton.OK, MessageBoxImage.Error);

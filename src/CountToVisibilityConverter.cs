@@ -19,7 +19,7 @@ namespace WELBETOR.Activation
         {
             // A null parameter means Normal; any other text must name a Parameter member exactly,
             // or Enum.Parse throws.
-            Parameter visiblityParam = parameter == null ? Parameter.Normal : (Parameter)Enum.Parse( typeof( Parameter ), parameter.ToString() );
+            Parameter visibilityParam = parameter == null ? Parameter.Normal : (Parameter)Enum.Parse( typeof( Parameter ), parameter.ToString() );
             bool visible = value != null;
 
             if ( visible )
@@ -39,7 +39,7 @@ namespace WELBETOR.Activation
             }
 
             // Inverted flips the result, so an empty or null value becomes Visible.
-            return (visible == ( visiblityParam == Parameter.Normal )) ? Visibility.Visible : Visibility.Collapsed;
+            return (visible == ( visibilityParam == Parameter.Normal )) ? Visibility.Visible : Visibility.Collapsed;
         }
 
         public object ConvertBack( object value, Type targetType, object parameter, CultureInfo culture )

@@ -33,17 +33,17 @@ namespace WELBETOR.Activation
                     // Russian plural rule: endings 11 to 19 always take the plural form, e.g. 112
                     // takes the plural form like 12, unlike 2.
                     if (val % 100 > 10 && val % 100 < 20)
-                        return string.Format("Осталось");
+                        return "Осталось";
 
                     // Otherwise the last digit decides: 1 takes the singular form (21, 101), 2 to
                     // 4 take the few form, and the rest take the many form.
                     switch (val % 10)
                     {
-                        case 1: return string.Format("Остался");
+                        case 1: return "Остался";
                         case 2:
                         case 3:
-                        case 4: return string.Format("Осталось");
-                        default: return string.Format("Осталось");
+                        case 4: return "Осталось";
+                        default: return "Осталось";
                     }
                 }
                 else
@@ -64,15 +64,15 @@ namespace WELBETOR.Activation
                         return Properties.Resources.Day;
 
                     if (val % 100 > 10 && val % 100 < 20)
-                        return string.Format(Properties.Resources.Days);
+                        return Properties.Resources.Days;
 
                     switch (val % 10)
                     {
-                        case 1: return string.Format(Properties.Resources.Day);
+                        case 1: return Properties.Resources.Day;
                         case 2:
                         case 3:
-                        case 4: return string.Format(Properties.Resources.Days2);
-                        default: return string.Format(Properties.Resources.Days);
+                        case 4: return Properties.Resources.Days2;
+                        default: return Properties.Resources.Days;
                     }
                 }
                 else
@@ -95,15 +95,15 @@ namespace WELBETOR.Activation
                         return Properties.Resources.Day;
 
                     if (val % 100 > 10 && val % 100 < 20)
-                        return string.Format(Properties.Resources.Days);
+                        return Properties.Resources.Days;
 
                     switch (val % 10)
                     {
-                        case 1: return string.Format(Properties.Resources.Day);
+                        case 1: return Properties.Resources.Day;
                         case 2:
                         case 3:
-                        case 4: return string.Format(Properties.Resources.Days2);
-                        default: return string.Format(Properties.Resources.Days);
+                        case 4: return Properties.Resources.Days2;
+                        default: return Properties.Resources.Days;
                     }
                 }
                 else

@@ -82,7 +82,7 @@ namespace WELBETOR.Activation {
                 lastNameTextBox.ClearValue(TextBox.BackgroundProperty);
             }
 
-            if (!IsMailAdressValid(mailTextBox.Text)) {
+            if (!IsMailAddressValid(mailTextBox.Text)) {
                 isValid = false;
                 mailTextBox.Background = Brushes.MistyRose;
             } else {
@@ -94,12 +94,12 @@ namespace WELBETOR.Activation {
             return isValid;
         }
 
-        private bool IsMailAdressValid(string text) {
-            if (string.IsNullOrWhiteSpace(mailTextBox.Text)) {
+        private bool IsMailAddressValid(string text) {
+            if (string.IsNullOrWhiteSpace(text)) {
                 return false;
             }
 
-            string[] emailParts = mailTextBox.Text.Split('@');
+            string[] emailParts = text.Split('@');
             if (emailParts.Length != 2 || string.IsNullOrWhiteSpace(emailParts[0]) || string.IsNullOrWhiteSpace(emailParts[1])) {
                 return false;
             }

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Collections.ObjectModel;
 using WELBETOR.Activation.Properties;
-using WELBETOR.Activation;
 using System.Runtime.CompilerServices;
 
 namespace WELBETOR.Activation
@@ -30,7 +29,7 @@ namespace WELBETOR.Activation
         private string _stringId;
         private string _machineName;
         private bool _isGuardant;
-        private bool _isHl;
+        private bool _isHardware;
         private bool _isObsolete;
         private bool _isTrial;
         private bool _isLegacyKey;
@@ -104,11 +103,11 @@ namespace WELBETOR.Activation
 
         public bool IsHardware
         {
-            get { return _isHl; }
+            get { return _isHardware; }
             set
             {
-                if (_isHl == value) return;
-                _isHl = value;
+                if (_isHardware == value) return;
+                _isHardware = value;
                 OnPropertyChanged(nameof(IsHardware));
                 OnPropertyChanged(nameof(DisplayText));
                 OnPropertyChanged(nameof(SecondaryInfo));

@@ -259,7 +259,7 @@ namespace WELBETOR.Activation {
         /// overlapping tooltips.
         /// </summary>
         private void ShowCopiedToolTip(FrameworkElement placementTarget = null) {
-            ToolTip tt = new ToolTip {
+            ToolTip toolTip = new ToolTip {
                 Content = Properties.Resources.LicenseKeyCopiedToClipboard,
                 PlacementTarget = placementTarget ?? LicenseListBox ?? (UIElement)this,
                 Placement = System.Windows.Controls.Primitives.PlacementMode.Right,
@@ -274,7 +274,7 @@ namespace WELBETOR.Activation {
             timer.Tick += (s, args) => {
                 // Stopping the timer on the first tick makes it fire only once.
                 timer.Stop();
-                tt.IsOpen = false;
+                toolTip.IsOpen = false;
             };
             timer.Start();
         }

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Windows;
 using System.Configuration;
 using grdlic;
-using WELBETOR.Activation;
 
 namespace WELBETOR.Activation
 {

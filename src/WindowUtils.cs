@@ -68,7 +68,7 @@ internal static class WindowUtils
 
 		if (exception != null)
 		{
-			while (exception is AggregateException a)
+			while (exception is AggregateException)
 				exception = exception.InnerException;
 
 			message = exception.Message;
